@@ -252,7 +252,7 @@ namespace ZDepth
             var planes = new List<ClipPlane>();
             var settings = new ObjectEnumeratorSettings
             {
-                ObjectTypeFilter = ObjectType.ClippingPlane,
+                ObjectTypeFilter = ObjectType.ClipPlane,
                 HiddenObjects = false,
             };
             foreach (var cpObj in doc.Objects.GetObjectList(settings).OfType<ClippingPlaneObject>())
