@@ -188,7 +188,7 @@ public class RhinoView
         var conduits = DisplayConduit.EnabledConduits.ToList();
         foreach (var conduit in conduits)
             conduit.PreDrawObjects(e);
-        foreach (var obj in _doc.Objects.Items.Where(o => o.Visible))
+        foreach (var obj in _doc.Objects.GetObjectList(new ObjectEnumeratorSettings()))
         {
             var objectArgs = new DrawObjectEventArgs(viewport, display, _doc, obj);
             foreach (var conduit in conduits)
