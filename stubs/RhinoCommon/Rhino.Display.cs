@@ -62,7 +62,7 @@ public record DisplayPipelineAttributes
 /// <summary>A display mode. The table of modes is shared by every document, as in Rhino.</summary>
 public class DisplayModeDescription
 {
-    static readonly Guid WireframeId = Guid.NewGuid();
+    internal static readonly Guid WireframeId = Guid.NewGuid();
     public static Guid ShadedId { get; } = Guid.NewGuid();
     static readonly List<DisplayModeDescription> Table = new()
     {
@@ -136,7 +136,7 @@ public class RhinoViewport
     public Vector3d CameraY => Info.CameraY;
     public bool IsParallelProjection => Info.IsParallelProjection;
     public double Camera35mmLensLength => Info.Camera35mmLensLength;
-    public DisplayModeDescription DisplayMode { get; set; } = DisplayModeDescription.FindByName("Wireframe");
+    public DisplayModeDescription DisplayMode { get; set; } = DisplayModeDescription.GetDisplayMode(DisplayModeDescription.WireframeId);
 
     public bool GetFrustum(out double left, out double right, out double bottom, out double top,
         out double nearDistance, out double farDistance)
