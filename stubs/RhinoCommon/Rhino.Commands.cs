@@ -1,4 +1,4 @@
-// A stand-in for Rhino's RhinoCommon API (namespace Rhino.Commands). See ../shared/host-standin.md.
+// A stand-in for Rhino's RhinoCommon API (namespace Rhino.Commands). See the "Stand-ins" section of README.md.
 namespace Rhino.Commands;
 
 public enum Result

@@ -1,6 +1,6 @@
 // A stand-in for Rhino's RhinoCommon API (namespace Rhino.Display): display modes, views and
 // conduits. There is no renderer: drawing a view runs the enabled conduits and records what they
-// draw. See ../shared/host-standin.md.
+// draw. See the "Stand-ins" section of README.md.
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using System;

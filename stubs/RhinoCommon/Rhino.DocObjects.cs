@@ -1,6 +1,6 @@
 // A stand-in for Rhino's RhinoCommon API (namespaces Rhino.DocObjects and
 // Rhino.DocObjects.Tables): a document's objects and tables. There is no mesher: an object's
-// meshes are those it holds or that its file stored. See ../shared/host-standin.md.
+// meshes are those it holds or that its file stored. See the "Stand-ins" section of README.md.
 using Rhino.Display;
 using Rhino.Geometry;
 using System;

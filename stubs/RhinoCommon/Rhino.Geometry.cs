@@ -1,5 +1,5 @@
 // A stand-in for Rhino's RhinoCommon API (namespace Rhino.Geometry): Rhino3dm supplies the
-// geometry but has no Mesh.CreateFromSubD, so it is added here. See ../shared/host-standin.md.
+// geometry but has no Mesh.CreateFromSubD, so it is added here. See the "Stand-ins" section of README.md.
 namespace Rhino.Geometry;
 
 public static class SubDMeshing

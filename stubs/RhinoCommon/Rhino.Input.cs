@@ -1,5 +1,5 @@
 // A stand-in for Rhino's RhinoCommon API (namespaces Rhino.Input and Rhino.Input.Custom): the
-// command line's prompts, fed by whitespace-separated tokens. See ../shared/host-standin.md.
+// command line's prompts, fed by whitespace-separated tokens. See the "Stand-ins" section of README.md.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

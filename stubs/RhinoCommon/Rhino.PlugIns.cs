@@ -1,5 +1,5 @@
 // A stand-in for Rhino's RhinoCommon API (namespace Rhino.PlugIns): a plug-in and its loading.
-// See ../shared/host-standin.md.
+// See the "Stand-ins" section of README.md.
 using Rhino.Commands;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // A stand-in for Rhino's RhinoCommon API (namespace Rhino.UI). There is no window here, so the save
-// dialog asks for the file name on the command line. See ../shared/host-standin.md.
+// dialog asks for the file name on the command line. See the "Stand-ins" section of README.md.
 using Rhino.Input;
 using System.IO;
 

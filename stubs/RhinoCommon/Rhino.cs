@@ -1,5 +1,5 @@
 // A stand-in for Rhino's RhinoCommon API (namespace Rhino): the document, opened from a .3dm file
-// with Rhino3dm's File3dm, the command line and the plug-in settings. See ../shared/host-standin.md.
+// with Rhino3dm's File3dm, the command line and the plug-in settings. See the "Stand-ins" section of README.md.
 using Rhino.Commands;
 using Rhino.Display;
 using Rhino.DocObjects;
@@ -61,6 +61,8 @@ public sealed class RhinoDoc : IDisposable
     /// </summary>
     public static RhinoDoc Open(string path)
     {
+        if (!File.Exists(path))
+            return null;
         using var file = File3dm.Read(path);
         if (file == null)
             return null;
