@@ -143,8 +143,12 @@ namespace ZDepth
         {
           // FromView replaces both values and switches to Fixed; when nothing is visible, the
           // previous values and mode stay as they were.
-          if (SuggestRange(doc, out nearEdited, out farEdited))
+          if (SuggestRange(doc, out double suggestedNear, out double suggestedFar))
+          {
+            nearEdited = suggestedNear;
+            farEdited = suggestedFar;
             fixedEdited = true;
+          }
           else
             RhinoApp.WriteLine("No surfaces visible in the active view.");
         }

@@ -60,6 +60,8 @@ public class RangeTests
             empty.Open();
             Assert.Contains("No surfaces visible in the active view.", empty.Run("-ZDepthRange FromView Enter"));
             Assert.Null(FixedRange(empty));
+            Assert.DoesNotContain("Far must be greater than Near.", empty.Run("-ZDepthRange Range=Fixed Near=110 Far=220 FromView Enter"));
+            Assert.Equal((110.0, 220.0), FixedRange(empty));
         }
     }
 }
