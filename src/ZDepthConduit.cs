@@ -426,7 +426,7 @@ class ZDepthConduit : DisplayConduit
     }
 
     /// <summary>
-    /// Adds the meshes of <paramref name="obj"/> with their transform: the object's analysis
+    /// Adds the meshes of <paramref name="obj"/> with their transform: the object's render
     /// meshes where there are any, otherwise a mesh made from a SubD. Instances are followed
     /// into their definitions. The merged, triangulated mesh is cached per object and occurrence,
     /// so only the colouring is redone every frame.
@@ -452,7 +452,7 @@ class ZDepthConduit : DisplayConduit
 
         if (!_entries.TryGetValue((serial, occurrence), out var entry))
         {
-            var meshes = obj.GetMeshes(MeshType.Analysis);
+            var meshes = obj.GetMeshes(MeshType.Render);
             if (meshes == null || meshes.Length == 0)
             {
                 // A SubD has no meshes of its own here, so one is made at its display density.

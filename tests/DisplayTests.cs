@@ -66,13 +66,17 @@ public class DisplayTests
         model.File.Objects.AddInstanceObject(block, Transform.Translation(35, 150, -5));
         model.File.Objects.AddSubD(SubD.CreateFromCylinder(new Cylinder(new Circle(new Point3d(0, 160, -30), 5), 10),
             6, 1, SubDEndCapStyle.Quads, SubDEdgeTag.Smooth, SubDComponentLocation.ControlNet));
+        // A polysurface shows its render meshes; it has no analysis meshes.
+        var polysurface = Brep.CreateFromBox(new BoundingBox(15, 150, 15, 25, 160, 25));
+        polysurface.Faces[0].SetMesh(MeshType.Render, TestModel.Box(new BoundingBox(15, 150, 15, 25, 160, 25)));
+        model.File.Objects.AddBrep(polysurface);
         model.Open();
         model.Run("ZDepth");
 
         var frame = model.View.LastFrame;
         Assert.Equal(Color.Black.ToArgb(), Assert.Single(frame.Rectangles).Fill.ToArgb());
-        // The two boxes, the SubD and each placement of the block with its own transform.
-        Assert.Equal(5, frame.Meshes.Count);
+        // The two boxes, the SubD, the polysurface and each placement of the block with its own transform.
+        Assert.Equal(6, frame.Meshes.Count);
         Assert.Contains(frame.Meshes, m => m.Xform.Equals(Transform.Translation(-45, 150, -5)));
         Assert.Contains(frame.Meshes, m => m.Xform.Equals(Transform.Translation(35, 150, -5)));
         // Depth is y; the auto range runs from the nearest box's front (100) to the far box's back (240).

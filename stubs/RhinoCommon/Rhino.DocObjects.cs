@@ -35,14 +35,14 @@ namespace Rhino.DocObjects
     public ObjectType ObjectType => Geometry.ObjectType;
 
     /// <summary>
-    /// A mesh object's mesh, for every type; a brep's or an extrusion's render meshes stored in
-    /// its file; none for the rest.
+    /// A mesh object's mesh, for every type; a brep's or an extrusion's meshes of that type stored
+    /// in its file (a file stores render meshes only); none for the rest.
     /// </summary>
     public Mesh[] GetMeshes(MeshType meshType) => Geometry switch
     {
       Mesh mesh => new[] { mesh },
-      Brep brep => brep.Faces.Select(f => f.GetMesh(MeshType.Render)).Where(m => m != null).ToArray(),
-      Extrusion extrusion when extrusion.GetMesh(MeshType.Render) is Mesh mesh => new[] { mesh },
+      Brep brep => brep.Faces.Select(f => f.GetMesh(meshType)).Where(m => m != null).ToArray(),
+      Extrusion extrusion when extrusion.GetMesh(meshType) is Mesh mesh => new[] { mesh },
       _ => Array.Empty<Mesh>(),
     };
 
