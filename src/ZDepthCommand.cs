@@ -90,7 +90,7 @@ namespace ZDepth
         go.AcceptNothing(true);
 
         var oMode = new OptionToggle(fixedEdited, "Auto", "Fixed");
-        var oNear = new OptionToggle(ZDepthSettings.NearIsWhite, "Black", "White");
+        var oNearIs = new OptionToggle(ZDepthSettings.NearIsWhite, "Black", "White");
         var oNearValue = new OptionDouble(nearEdited);
         var oFarValue = new OptionDouble(farEdited);
 
@@ -103,8 +103,8 @@ namespace ZDepth
           near_i = go.AddOptionDouble("Near", ref oNearValue);
           far_i = go.AddOptionDouble("Far", ref oFarValue);
         }
-        int viewInfo_i = go.AddOption("FromView");
-        int nearIs_i = go.AddOptionToggle("NearIs", ref oNear);
+        int fromView_i = go.AddOption("FromView");
+        int nearIs_i = go.AddOptionToggle("NearIs", ref oNearIs);
 
         GetResult result = go.Get();
 
@@ -139,7 +139,7 @@ namespace ZDepth
         {
           farEdited = oFarValue.CurrentValue;
         }
-        else if (index == viewInfo_i)
+        else if (index == fromView_i)
         {
           // FromView replaces both values and switches to Fixed; when nothing is visible, the
           // previous values and mode stay as they were.
@@ -154,7 +154,7 @@ namespace ZDepth
         }
         else if (index == nearIs_i)
         {
-          ZDepthSettings.NearIsWhite = oNear.CurrentValue;
+          ZDepthSettings.NearIsWhite = oNearIs.CurrentValue;
         }
 
         // Keeps the range length positive so the grey mapping never divides by zero or flips. With
