@@ -154,8 +154,7 @@ class ZDepthConduit : DisplayConduit
             Collect(obj, Transform.Identity);
         _pending.Clear();
 
-        var vp = e.Viewport;
-        var camera = DepthCamera.FromViewport(vp, e.Viewport.Size.Width, e.Viewport.Size.Height);
+        var camera = DepthCamera.FromViewport(e.Viewport, e.Viewport.Size.Width, e.Viewport.Size.Height);
         var world = camera.WorldToCamera;
         foreach (var (entry, xform) in _items)
             ToCamera(entry, world * xform);
