@@ -210,7 +210,7 @@ namespace ZDepth
       }
       else
       {
-        var gs = new Rhino.Input.Custom.GetString();
+        var gs = new GetString();
         gs.SetCommandPrompt("File name");
         gs.SetDefaultString(Path.Combine(folder, defaultName));
         gs.AcceptNothing(true);
@@ -272,8 +272,8 @@ namespace ZDepth
     private static string Num(double v) =>
       double.IsNaN(v) || double.IsInfinity(v) ? "null" : v.ToString("R", CultureInfo.InvariantCulture);
 
-    private static string Vec(Rhino.Geometry.Point3d p) => "[" + Num(p.X) + ", " + Num(p.Y) + ", " + Num(p.Z) + "]";
-    private static string Vec(Rhino.Geometry.Vector3d v) => "[" + Num(v.X) + ", " + Num(v.Y) + ", " + Num(v.Z) + "]";
+    private static string Vec(Point3d p) => "[" + Num(p.X) + ", " + Num(p.Y) + ", " + Num(p.Z) + "]";
+    private static string Vec(Vector3d v) => "[" + Num(v.X) + ", " + Num(v.Y) + ", " + Num(v.Z) + "]";
 
     private static string Str(string s)
     {
